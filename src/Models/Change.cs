@@ -1,0 +1,7 @@
+namespace SlabImporter.Models;
+
+public class Change
+{
+    public ChangeType Type;
+    public string Description;
+}

@@ -1,0 +1,12 @@
+namespace SlabImporter.Models
+{
+    /// <summary>
+    /// Classifies a change.
+    /// </summary>
+    public enum ChangeType
+    {
+        Bug,
+        Feature,
+        Enhancement
+    }
+}
