@@ -16,8 +16,8 @@ namespace SlabImporter
 	public partial class App : Application
 	{
 		MainViewModel viewModel;
-		const string MemoryMappedName = "GallevanSlabImporterMMF";
-		const string MemoryMappedMutexName = "GallevanSlabImporterMutex";
+		internal const string MemoryMappedName = "GallevanSlabImporterMMF";
+		internal const string MemoryMappedMutexName = "GallevanSlabImporterMutex";
 
 		/// <summary>
 		/// Expects exactly three dot-separated pieces, e.g. "5.12.2" gives 5, 12, 2. Any other

@@ -74,4 +74,19 @@ public class Company
     }
 
     #endregion
+
+    #region Data retrieval
+
+    /// <summary>
+    /// Reads every company with its brand IDs (stored tab-joined) and its conversions.
+    /// </summary>
+    public static List<Company> Load(SlabImporterDataContext database)
+    {
+        var conversions = database.PropertyConversions.ToList();
+        return database.Companies.ToList().Select(company => new Company(company.CompanyID, company.CompanyName,
+            company.BrandIDs.Split('\t', StringSplitOptions.RemoveEmptyEntries).ToList(),
+            conversions.Where(conversion => conversion.CompanyUID == company.CompanyID).Select(PropertyConversion.FromRow).ToList())).ToList();
+    }
+
+    #endregion
 }

@@ -14,6 +14,8 @@ namespace SlabImporter.Models
 
         public LocalUserSettings()
         {
+            RestoreLocationConnections();
+            RestoreLastLocalConnection();
         }
 
         public ReadOnlyCollection<ConnectionString> LocalConnections
@@ -31,12 +33,25 @@ namespace SlabImporter.Models
             }
         }
 
+        /// <summary>
+        /// The added connection becomes the one in use.
+        /// </summary>
         public void AddConnection(ConnectionString connection)
         {
+            localConnections.Add(connection);
+            LocalConnection = connection;
         }
 
+        /// <summary>
+        /// Removing the connection in use falls back to the first one left, or none.
+        /// </summary>
         public void RemoveConnection(ConnectionString connection)
         {
+            localConnections.Remove(connection);
+            if (LocalConnection == connection)
+            {
+                LocalConnection = localConnections.FirstOrDefault();
+            }
         }
 
         public void Save()
@@ -97,7 +112,7 @@ namespace SlabImporter.Models
             }
         }
 
-        public ConnectionString? LocalConnection {get; private set; }
+        public ConnectionString? LocalConnection {get; set; }
 
         private void RestoreLastLocalConnection()
         {

@@ -203,6 +203,44 @@ namespace SlabImporter.ViewModels
             }
         }
 
+        /// <summary>
+        /// Fills Databases with the server's databases, the system ones left out.
+        /// </summary>
+        private void BuildDatabaseList()
+        {
+            RetrievingDatabases = true;
+            databases.Clear();
+            try
+            {
+                databases.AddRange(ListDatabases(ConnectionString.SQLConnectionString, DefaultDatabases));
+            }
+            catch (SqlException ex)
+            {
+                ConnectionError = String.Format("Failed to list the databases\n{0}\n{1}", ex.Number, ex.Message);
+            }
+            RetrievingDatabases = false;
+            OnPropertyChanged("Databases");
+        }
+
+        public static List<string> ListDatabases(string sqlConnectionString, IEnumerable<string> excluded)
+        {
+            var names = new List<string>();
+            using (SqlConnection connection = new SqlConnection(sqlConnectionString))
+            {
+                connection.Open();
+                using (SqlCommand command = new SqlCommand("SELECT name FROM sys.databases ORDER BY name", connection))
+                using (SqlDataReader reader = command.ExecuteReader())
+                {
+                    while (reader.Read())
+                    {
+                        if (!excluded.Contains(reader.GetString(0), StringComparer.OrdinalIgnoreCase))
+                            names.Add(reader.GetString(0));
+                    }
+                }
+            }
+            return names;
+        }
+
         private void BuildInstanceList()
         {
             // Cleared first so that running this again does not append duplicates.

@@ -6,6 +6,7 @@ using System.Collections.ObjectModel;
 using System.Linq;
 using System.Windows.Input;
 using Company = SlabImporter.Models.Company;
+using PropertyConversion = SlabImporter.Models.PropertyConversion;
 
 namespace SlabImporter.ViewModels
 {
@@ -53,6 +54,7 @@ namespace SlabImporter.ViewModels
             // assignment goes through the setter, so the brand bookkeeping and notifications run.
             BrandCompany = existingCompanies.FirstOrDefault(c => c != null && c.BrandIDS.Contains(BrandID));
             database = new SlabImporterDataContext(connectionString);
+            RemoveCompanyCommand = new DelegateCommand(() => RemoveSelectedCompany());
         }
 
         public Company BrandCompany

@@ -50,7 +50,7 @@ namespace SlabImporter.ViewModels
         {
             object result = null;
             // When the script reports failure, its result is discarded and After shows as empty.
-            bool success = propertyConversion.RunScript(slabtribute, properties, out result);
+            bool success = propertyConversion.RunScript(slabtribute.Value, properties, out result);
             if (success == true)
                 After = result;
             else
