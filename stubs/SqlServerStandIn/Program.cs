@@ -1,6 +1,6 @@
 // Stand-in for SQL Server, for the tests only: starts TdsServer from the command line.
 // dotnet run --project stubs/SqlServerStandIn -- --port 14330 --user sa --password secret
-//     --instance SlabsmithSQL --database Slabs50=Schema/Slabs50.sql --database Slabs61=Schema/Slabs61.sql
+//     --instance SlabsmithSQL --database Slabs50=Schema/Common.sql+Schema/Slabs50.sql --database Slabs61=Schema/Common.sql+Schema/Slabs61.sql
 using SqlServerStandIn;
 
 var options = args.Select((arg, i) => (arg, i)).Where(a => a.arg.StartsWith("--") && a.i + 1 < args.Length).Select(a => (Name: a.arg[2..], Value: args[a.i + 1])).ToList();
@@ -10,7 +10,7 @@ using var server = new TdsServer(Option("folder", Path.Combine(Path.GetTempPath(
 foreach (var (_, value) in options.Where(o => o.Name == "database"))
 {
     var parts = value.Split('=', 2);
-    server.AddDatabase(parts[0], File.ReadAllText(parts[1]));
+    server.AddDatabase(parts[0], string.Concat(parts[1].Split('+').Select(File.ReadAllText)));
 }
 server.Start(int.Parse(Option("port", "14330")), Option("instance", null));
 Console.WriteLine($"SQL Server stand-in listening on 127.0.0.1,{server.Port}");

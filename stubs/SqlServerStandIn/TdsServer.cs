@@ -172,9 +172,10 @@ public sealed class TdsServer : IDisposable
                         return;
                 }
             }
-            catch (SqlServerError error)
+            catch (Exception ex) when (ex is not IOException)
             {
-                tokens.Error(error.Number, error.Message, 16);
+                tokens = new TokenWriter();
+                tokens.Error((ex as SqlServerError)?.Number ?? 50000, ex.Message, 16);
                 tokens.Done(type == 0x03 ? (byte)0xFE : (byte)0xFD, 0x02, 0, 0);
             }
             WriteMessage(stream, tokens.ToArray());
@@ -252,6 +253,8 @@ public sealed class TdsServer : IDisposable
         }
 
         var outputs = new Dictionary<string, object>(StringComparer.OrdinalIgnoreCase);
+        foreach (var parameter in parameters.Where(p => (p.Status & 0x01) != 0))
+            outputs[parameter.Name] = parameter.Value;
         List<StatementResult> results;
         if (name == "sp_executesql")
         {
@@ -260,8 +263,6 @@ public sealed class TdsServer : IDisposable
         }
         else
         {
-            foreach (var parameter in parameters.Where(p => (p.Status & 0x01) != 0))
-                outputs[parameter.Name] = parameter.Value;
             results = engine.ExecuteProcedure(name, parameters.ToDictionary(p => p.Name, p => p.Value, StringComparer.OrdinalIgnoreCase), outputs);
         }
 

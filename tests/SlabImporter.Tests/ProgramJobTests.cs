@@ -46,10 +46,11 @@ public class ProgramJobTests
     public void J3_KeepsConnectionsAndRestoresTheLastOneUsed()
     {
         TestSettings.Reset();
+        var database = StandIn.Database("J3", 61);
         using (var viewModel = new MainViewModel(new List<string>()))
         {
-            viewModel.AddConnection(Connection("First"));
-            viewModel.AddConnection(Connection("Second"));
+            viewModel.AddConnection(Connection("First", database));
+            viewModel.AddConnection(Connection("Second", database));
             Assert.Equal("Second", viewModel.SelectedConnection.ConnectionName);
             viewModel.SelectedConnection = viewModel.Connections[0];
         }
@@ -59,7 +60,7 @@ public class ProgramJobTests
         Assert.Equal(new[] { "First", "Second" }, restored.LocalConnections.Select(connection => connection.ConnectionName));
         Assert.Equal("First", restored.LocalConnection.ConnectionName);
         Assert.Equal("SlabsmithSQL", restored.LocalConnection.InstanceName);
-        Assert.Equal("Slabs", restored.LocalConnection.Database);
+        Assert.Equal("J3", restored.LocalConnection.Database);
 
         using (var viewModel = new MainViewModel(new List<string>()))
         {
@@ -72,13 +73,12 @@ public class ProgramJobTests
         TestSettings.Reset();
     }
 
-    static ConnectionString Connection(string name) => new ConnectionString
+    static ConnectionString Connection(string name, string database)
     {
-        ConnectionName = name,
-        DataSource = @"127.0.0.1,1\SlabsmithSQL",
-        Database = "Slabs",
-        DataDirectory = "/tmp/slabdata"
-    };
+        var connection = StandIn.Connection(database, "/tmp/slabdata");
+        connection.ConnectionName = name;
+        return connection;
+    }
 
     [Fact]
     public void J10_ScriptEditorShowsTheValueBeforeAndAfterTheScript()
