@@ -145,11 +145,11 @@ namespace SlabImporter.Commands
                         value = remoteSlabtroibite.Value;
                 }
 
-                //Run script that modifies value and output
-                if (conversion.RunScript(value, slabtributes, out object output))
-                    localSlabtribute.Value = output;
-                else
+                //Run script that modifies value and output; a slab lacking the local slabtribute stays without it
+                if (!conversion.RunScript(value, slabtributes, out object output))
                     return false;
+                if (localSlabtribute != null)
+                    localSlabtribute.Value = output;
             }
 
             var inventoryConversion = conversions.FirstOrDefault(conversion => conversion.LocalDefinition.Name == "InventoryID");
