@@ -1,5 +1,6 @@
 using System.Windows;
 using System.Windows.Controls;
+using System.Windows.Data;
 using SlabImporter.ViewModels;
 
 namespace SlabImporter
@@ -13,6 +14,12 @@ namespace SlabImporter
             this.viewModel = viewModel;
             InitializeComponent();
             DataContext = viewModel;
+            // The view model fills its lists in place, from other threads: show their new items.
+            viewModel.PropertyChanged += (sender, e) =>
+            {
+                if (e.PropertyName is "Databases" or "VisibleInstances")
+                    Dispatcher.Invoke(() => CollectionViewSource.GetDefaultView(e.PropertyName == "Databases" ? viewModel.Databases : viewModel.VisibleInstances).Refresh());
+            };
         }
 
         void Password_Changed(object sender, RoutedEventArgs e)
