@@ -72,7 +72,6 @@ namespace SlabImporter.ViewModels
                 settings.Save();
                 OnPropertyChanged();
                 OpenConnection();
-                ConvertSlabs();
             }
         }
 
@@ -83,7 +82,6 @@ namespace SlabImporter.ViewModels
             OnPropertyChanged("Connections");
             OnPropertyChanged("SelectedConnection");
             OpenConnection();
-            ConvertSlabs();
         }
 
         public void RemoveSelectedConnection()
@@ -95,22 +93,22 @@ namespace SlabImporter.ViewModels
             OnPropertyChanged("Connections");
             OnPropertyChanged("SelectedConnection");
             OpenConnection();
-            ConvertSlabs();
         }
 
         /// <summary>
-        /// Prepares the chosen database for the importer and reads its companies.
+        /// Prepares the chosen database for the importer, reads its companies and converts the slabs.
         /// </summary>
         void OpenConnection()
         {
             database = null;
             companies = new List<Company>();
-            if (SelectedConnection == null)
-                return;
-
-            DBCheck.Validate(SelectedConnection.SQLConnectionString);
-            database = new Database(SelectedConnection.SQLConnectionString);
-            LoadCompanies();
+            if (SelectedConnection != null)
+            {
+                DBCheck.Validate(SelectedConnection.SQLConnectionString);
+                database = new Database(SelectedConnection.SQLConnectionString);
+                LoadCompanies();
+            }
+            ConvertSlabs();
         }
 
         public void LoadCompanies()
