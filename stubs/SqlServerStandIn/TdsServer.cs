@@ -14,7 +14,6 @@ namespace SqlServerStandIn;
 
 public sealed class TdsServer : IDisposable
 {
-    static readonly byte[] Collation = { 0x09, 0x04, 0xD0, 0x00, 0x34 };
     const int PacketSize = 4096;
 
     readonly string folder;
@@ -221,7 +220,7 @@ public sealed class TdsServer : IDisposable
 
         var engine = new SqlEngine(file, DatabaseNames);
         tokens.EnvChange(1, database, "master");
-        tokens.EnvChange(7, Collation, Array.Empty<byte>());
+        tokens.EnvChange(7, TypeInfo.DefaultCollation, Array.Empty<byte>());
         tokens.EnvChange(4, PacketSize.ToString(), PacketSize.ToString());
         tokens.LoginAck();
         tokens.Done(0xFD, 0, 0, 0);
