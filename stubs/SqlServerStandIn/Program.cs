@@ -1,6 +1,6 @@
 // Stand-in for SQL Server, for the tests only: starts TdsServer from the command line.
 // dotnet run --project stubs/SqlServerStandIn -- --port 14330 --user sa --password secret
-//     --instance SlabsmithSQL --database Slabs50=Schema/Common.sql+Schema/Slabs50.sql --database Slabs61=Schema/Common.sql+Schema/Slabs61.sql
+//     --instance SLABS --database Slabs50=Schema/Common.sql+Schema/Slabs50.sql --database Slabs61=Schema/Common.sql+Schema/Slabs61.sql
 using SqlServerStandIn;
 
 var options = args.Select((arg, i) => (arg, i)).Where(a => a.arg.StartsWith("--") && a.i + 1 < args.Length).Select(a => (Name: a.arg[2..], Value: args[a.i + 1])).ToList();

@@ -59,7 +59,7 @@ public class ProgramJobTests
         var restored = new LocalUserSettings();
         Assert.Equal(new[] { "First", "Second" }, restored.LocalConnections.Select(connection => connection.ConnectionName));
         Assert.Equal("First", restored.LocalConnection.ConnectionName);
-        Assert.Equal("SlabsmithSQL", restored.LocalConnection.InstanceName);
+        Assert.Equal("SLABS", restored.LocalConnection.InstanceName);
         Assert.Equal("J3", restored.LocalConnection.Database);
 
         using (var viewModel = new MainViewModel(new List<string>()))

@@ -73,13 +73,13 @@ public class RuleTests
     [Fact]
     public void A_connection_with_a_user_needs_a_password_and_builds_a_SQL_login()
     {
-        var connection = new ConnectionString { DataSource = @"srv\SlabsmithSQL", Database = "Slabs", DataDirectory = "/data", Username = "importer" };
+        var connection = new ConnectionString { DataSource = @"srv\SLABS", Database = "Slabs", DataDirectory = "/data", Username = "importer" };
         Assert.False(connection.Valid);
 
         connection.Password = "secret";
         Assert.True(connection.Valid);
         var builder = new Microsoft.Data.SqlClient.SqlConnectionStringBuilder(connection.SQLConnectionString);
-        Assert.Equal((@"srv\SlabsmithSQL", "importer", false), (builder.DataSource, builder.UserID, builder.IntegratedSecurity));
+        Assert.Equal((@"srv\SLABS", "importer", false), (builder.DataSource, builder.UserID, builder.IntegratedSecurity));
 
         connection.Username = "";
         Assert.True(new Microsoft.Data.SqlClient.SqlConnectionStringBuilder(connection.SQLConnectionString).IntegratedSecurity);

@@ -12,7 +12,7 @@ static class StandIn
     static readonly Lazy<TdsServer> server = new(() =>
     {
         var server = new TdsServer(Path.Combine(Path.GetTempPath(), "standin-" + Guid.NewGuid()), User, Password);
-        server.Start(0, "SlabsmithSQL");
+        server.Start(0, "SLABS");
         return server;
     });
 
@@ -27,7 +27,7 @@ static class StandIn
     public static ConnectionString Connection(string database, string dataDirectory, string password = Password) => new ConnectionString
     {
         ConnectionName = database,
-        DataSource = @"127.0.0.1\SlabsmithSQL",
+        DataSource = @"127.0.0.1\SLABS",
         Username = User,
         Password = password,
         Database = database,
