@@ -311,6 +311,7 @@ public static class SlabImport
     /// </summary>
     private static bool ImportVersion51Slab(Database db, DiskSlab slab)
     {
+        var slabID = slab.UniqueID;
         try
         {
             var parameters = new List<string>();
@@ -337,9 +338,9 @@ public static class SlabImport
 
 
             var parentSlabUIDValue = slab.Slabtributes.FirstOrDefault(kv => kv.Value.Definition.Name == "ParentSlabUID").Value;
-            var parentSlabUID = $"SELECT COUNT(*) FROM [dbo].[Slabs] WHERE SlabID='{parentSlabUIDValue.Value?.ToString()?.Replace("'", "''")}'";            
-            // ParentSlabUID is dropped when blank or when no existing slab has that ID.
-            if (string.IsNullOrWhiteSpace(parentSlabUIDValue.Value?.ToString()) || db.GetInt(parentSlabUID) <= 0)
+            var parentSlabUID = $"SELECT COUNT(*) FROM [dbo].[Slabs] WHERE SlabID='{parentSlabUIDValue?.Value?.ToString()?.Replace("'", "''")}'";            
+            // ParentSlabUID is dropped when missing, blank or when no existing slab has that ID.
+            if (string.IsNullOrWhiteSpace(parentSlabUIDValue?.Value?.ToString()) || db.GetInt(parentSlabUID) <= 0)
             {
                 validSlabtributes.RemoveAll(slabtribute => slabtribute.Definition.Name == "ParentSlabUID");
             }
@@ -435,8 +436,6 @@ public static class SlabImport
                 }
             }
 
-            var slabID = slab.UniqueID;
-
             // The calibration ID can be null for some slabs, handle this
             // an empty CalibrationUID means calibration is removed
             if (slab.CalibrationID != null && slab.CalibrationID != Guid.Empty)
@@ -485,6 +484,7 @@ public static class SlabImport
         } catch(Exception ex)
         {
             Trace.WriteLine(ex);
+            RemoveSlab(db, slabID);
         }
 
         return false;

@@ -270,19 +270,17 @@ namespace SlabImporter.Models
                 // Image file.
                 var imagePath = Path.Combine(tempPath, ImageFileName);
                 var dataImageFilePath = Path.Combine(destination, ImageFileName);
-                // The image, enhanced and markup results are assigned, not combined, so only the
-                // markup result gates the copies after them.
                 success = FTPMoveFileIfExists(imagePath, dataImageFilePath, ftp);
 
                 // Image masked file.
                 var imageMaskedPath = Path.Combine(tempPath, ImageEnhancedFileName);
                 var dataImageMaskedFilePath = Path.Combine(destination, ImageEnhancedFileName);
-                success = FTPMoveFileIfExists(imageMaskedPath, dataImageMaskedFilePath, ftp);
+                success = success && FTPMoveFileIfExists(imageMaskedPath, dataImageMaskedFilePath, ftp);
 
                 // Annotation file.
                 var markupPath = Path.Combine(tempPath, MarkupFileName);
                 var dataMarkupFilePath = Path.Combine(destination, MarkupFileName);
-                success = FTPMoveFileIfExists(markupPath, dataMarkupFilePath, ftp);
+                success = success && FTPMoveFileIfExists(markupPath, dataMarkupFilePath, ftp);
 
                 // Masked image file.
                 var partialMaskedPath = Path.Combine(tempPath, ImageMaskFileName);
@@ -311,9 +309,7 @@ namespace SlabImporter.Models
 
                     var partialMaskPath = Path.Combine(tempPath, PartialEnhancedFileName);
                     dataPartialMaskCorrectedPath = Path.Combine(destination, PartialEnhancedFileName);
-                    // Also assigned rather than chained, so the later copies depend only on this
-                    // result.
-                    success = FTPMoveFileIfExists(partialMaskPath, dataPartialMaskCorrectedPath, ftp);
+                    success = success && FTPMoveFileIfExists(partialMaskPath, dataPartialMaskCorrectedPath, ftp);
                 }
 
 
@@ -395,12 +391,12 @@ namespace SlabImporter.Models
                 // Image masked file.
                 var imageMaskedPath = Path.Combine(tempPath, ImageEnhancedFileName);
                 var dataImageMaskedFilePath = Path.Combine(destination, ImageEnhancedFileName);
-                success = MoveFileIfExists(imageMaskedPath, dataImageMaskedFilePath);
+                success = success && MoveFileIfExists(imageMaskedPath, dataImageMaskedFilePath);
 
                 // Annotation file.
                 var markupPath = Path.Combine(tempPath, MarkupFileName);
                 var dataMarkupFilePath = Path.Combine(destination, MarkupFileName);
-                success = MoveFileIfExists(markupPath, dataMarkupFilePath);
+                success = success && MoveFileIfExists(markupPath, dataMarkupFilePath);
 
                 // Masked image file.
                 var partialMaskedPath = Path.Combine(tempPath, ImageMaskFileName);
@@ -427,9 +423,7 @@ namespace SlabImporter.Models
 
                     var partialMaskPath = Path.Combine(tempPath, PartialEnhancedFileName);
                     dataPartialMaskCorrectedPath = Path.Combine(destination, PartialEnhancedFileName);
-                    // Assigned rather than chained, so the later copies depend only on this
-                    // result.
-                    success = MoveFileIfExists(partialMaskPath, dataPartialMaskCorrectedPath);
+                    success = success && MoveFileIfExists(partialMaskPath, dataPartialMaskCorrectedPath);
                 }
 
 

@@ -145,12 +145,19 @@ public class DatabaseJobTests
         var folder = SlabFiles.NewFolder();
         var data = Path.Combine(folder, "data");
         var id61 = Guid.NewGuid().ToString();
-        using (var viewModel = new MainViewModel(new List<string> { SlabFiles.Write(Path.Combine(folder, "a.slab"), Slab61(id61, "A-1"), DataFiles) }))
+        var idUpgraded = Guid.NewGuid().ToString();
+        var idGone = Guid.NewGuid().ToString();
+        var goneFile = SlabFiles.Write(Path.Combine(folder, "gone.slab"), Slab61(idGone, "G-1"), DataFiles);
+        using (var viewModel = new MainViewModel(new List<string> { SlabFiles.Write(Path.Combine(folder, "a.slab"), Slab61(id61, "A-1"), DataFiles),
+            SlabFiles.Write(Path.Combine(folder, "d.slab"), Slab50(idUpgraded, "D-1"), DataFiles), goneFile }))
         {
             viewModel.AddConnection(StandIn.Connection(StandIn.Database("J11_61", 61), data));
-            Assert.Empty(viewModel.Import());
-            Assert.Empty(viewModel.Slabs);
+            File.Delete(goneFile);
+            Assert.Equal(Guid.Parse(idGone), Assert.Single(viewModel.Import()).UniqueID);
+            Assert.Single(viewModel.Slabs);
         }
+        Assert.Single(StandIn.Query("J11_61", $"SELECT SlabID FROM Slabs WHERE SlabID = '{idUpgraded}'"));
+        Assert.Empty(StandIn.Query("J11_61", $"SELECT SlabID FROM Slabs WHERE SlabID = '{idGone}'"));
         var row = StandIn.Query("J11_61", $"SELECT InventoryID, SourceID, Brand, Status, [Width$Actual], UsableA, UsableD FROM Slabs WHERE SlabID = '{id61}'").Single();
         Assert.Equal(new object[] { "1000", "A-1", "7", "In stock", 120.0, 100.0, 50.0 }, row);
         Assert.Equal("jpeg", File.ReadAllText(Path.Combine(data, id61, "image.jpg")));

@@ -6,7 +6,7 @@ namespace SlabImporter.Tests;
 /// <summary>J12: the import into an FTP data directory, against a real FTP server.</summary>
 public class FtpImportTests
 {
-    static (string Id, List<object[]> Rows) Import(string database, string ftpPassword)
+    static (string Id, List<object[]> Rows) Import(string database, string ftpPassword, Dictionary<string, string> files)
     {
         TestSettings.Reset();
         var folder = SlabFiles.NewFolder();
@@ -14,7 +14,7 @@ public class FtpImportTests
         var file = SlabFiles.Write(Path.Combine(folder, "a.slab"), new Dictionary<string, string>
         {
             ["Version"] = "61", ["UniqueID"] = id, ["InventoryID"] = "F-1", ["Brand"] = "7", ["ParentSlabUID"] = ""
-        }, new Dictionary<string, string> { ["image.jpg"] = "jpeg", ["Trace.xml"] = "<trace />" });
+        }, files);
         Directory.CreateDirectory(Path.Combine(FtpServer.Root, "slabs"));
 
         using (var viewModel = new MainViewModel(new List<string> { file }))
@@ -32,7 +32,7 @@ public class FtpImportTests
     [Fact]
     public void J12_ImportUploadsTheSlabsFilesToItsFolderOnTheFtpServer()
     {
-        var (id, rows) = Import("J12", FtpServer.Password);
+        var (id, rows) = Import("J12", FtpServer.Password, new Dictionary<string, string> { ["image.jpg"] = "jpeg", ["Trace.xml"] = "<trace />" });
 
         Assert.Single(rows);
         Assert.Equal("jpeg", File.ReadAllText(Path.Combine(FtpServer.Root, "slabs", id, "image.jpg")));
@@ -42,7 +42,7 @@ public class FtpImportTests
     [Fact]
     public void J12_AWrongFtpPasswordFailsTheSlabAndLeavesNoRow()
     {
-        var (id, rows) = Import("J12_wrong", "wrong");
+        var (id, rows) = Import("J12_wrong", "wrong", new Dictionary<string, string> { ["image.jpg"] = "jpeg" });
 
         Assert.Empty(rows);
         Assert.False(Directory.Exists(Path.Combine(FtpServer.Root, "slabs", id)));
