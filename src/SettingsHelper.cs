@@ -109,21 +109,21 @@ namespace SlabImporter
             try
             {
                 var settingUpdateName = "ShouldUpdateSettings";
-                // If the settings class does not declare the flag, it is treated as needing an
-                // upgrade and is added below.
+                // If the settings class does not declare the flag, it is added before it is read,
+                // so the value saved by an earlier start of this version is read back.
                 var isNew = GetSetting(s, settingUpdateName) == null;
+                if (isNew)
+                {
+                    AddSetting(s, settingUpdateName, typeof(bool), true);
+                }
+
                 var setting = (from item in s.Properties.Cast<SettingsProperty>() where (item.Name == settingUpdateName) select item).FirstOrDefault();
 
                 // The indexer is read only when the property exists, which avoids a lookup of an
                 // undeclared setting.
-                if (isNew || (setting != null && (bool)s[settingUpdateName]))
+                if (setting != null && (bool)s[settingUpdateName])
                 {
                     TransferOldConfigFilesAndUpgradeSettings(s);
-
-                    if (isNew)
-                    {
-                        AddSetting(s, settingUpdateName, typeof(bool), true);
-                    }
 
                     // Saving the cleared flag makes later starts of the same version skip the
                     // upgrade.
@@ -323,6 +323,9 @@ namespace SlabImporter
                 }
 
                 var foundLormeniaDesign = false;
+                product = null;
+                version = null;
+                copyright = null;
 
                 foreach (var customAtt in assembly.GetCustomAttributes(false))
                 {
@@ -380,7 +383,11 @@ namespace SlabImporter
             var copyright = string.Empty;
             var product = string.Empty;
             var location = string.Empty;
-            SettingsHelper.GetAssemblyInfo(null, out version, out copyright, out product, out location);
+            // Without a matching assembly the version is null, and there is no major version.
+            if (!SettingsHelper.GetAssemblyInfo(null, out version, out copyright, out product, out location))
+            {
+                return -1;
+            }
 
             var verStringArray = version.Split('.');
             var majorVersionString = verStringArray.Length != 0 ? verStringArray[0] : "";
@@ -418,7 +425,7 @@ namespace SlabImporter
 
             foreach (var item in allSubDirs)
             {
-                if (item.Name.StartsWith(majorVer.ToString()))
+                if (item.Name.StartsWith(majorVer.ToString() + "."))
                 {
                     filteredDirs.Add(item);
                 }

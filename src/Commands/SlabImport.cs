@@ -52,7 +52,7 @@ public static class SlabImport
 
     /// <summary>
     /// Writes the Slabs row first, then Slabtributes, CustomSlabtributes, SlabUsableAreas and
-    /// finally the data files; later failures mostly delete the Slabs row again.
+    /// finally the data files; later failures delete the Slabs row again.
     /// </summary>
     private static bool ImportVersion50Slab(Database db, DiskSlab slab)
     {
@@ -152,6 +152,7 @@ public static class SlabImport
 
             if (!db.Execute(slabQuery, slabtributeParameters))
             {
+                RemoveSlab(db, slabID);
                 return false;
             }
 
@@ -185,11 +186,11 @@ public static class SlabImport
             // Import in all usable areas
             foreach (var usableArea in slab.UsableAreas)
             {
-                // Each usable area gets a fresh ID; the numbers are formatted straight into the
-                // statement.
-                var usableAreaQuery = "INSERT INTO [dbo].[SlabUsableAreas] (SlabUsableAreaID, SlabUID, X, Y, A, B, C, D, Rotation) VALUES ('{0}', '{1}', {2}, {3}, {4}, {5}, {6}, {7}, {8})";
-                usableAreaQuery = string.Format(usableAreaQuery, Guid.NewGuid(), slab.UniqueID, usableArea.CenterX, usableArea.CenterY, usableArea.A, usableArea.B, usableArea.C, usableArea.D, usableArea.Rotation);
-                if (!db.Execute(usableAreaQuery))
+                // Each usable area gets a fresh ID; the numbers go in as parameters, NaN as NULL.
+                var usableAreaQuery = "INSERT INTO [dbo].[SlabUsableAreas] (SlabUsableAreaID, SlabUID, X, Y, A, B, C, D, Rotation) VALUES ('{0}', '{1}', @param0, @param1, @param2, @param3, @param4, @param5, @param6)";
+                usableAreaQuery = string.Format(usableAreaQuery, Guid.NewGuid(), slab.UniqueID);
+                var usableAreaParameters = ToParameters(new[] { usableArea.CenterX, usableArea.CenterY, usableArea.A, usableArea.B, usableArea.C, usableArea.D, usableArea.Rotation }.Select(number => double.IsNaN(number) ? null : (object)number).ToList());
+                if (!db.Execute(usableAreaQuery, usableAreaParameters))
                 {
                     RemoveSlab(db, slabID);
                     return false;
@@ -358,7 +359,7 @@ public static class SlabImport
             }
 
             // Only the first usable area is stored; NaN becomes NULL and other numbers are stored
-            // as text.
+            // as text with a dot.
             if(slab.UsableAreas.Any())
             {
                 var usableArea = slab.UsableAreas.FirstOrDefault();
@@ -372,7 +373,7 @@ public static class SlabImport
                 }
                 else
                 {
-                    values.Add(ConvertToParam(index++), usableArea.A.ToString());
+                    values.Add(ConvertToParam(index++), usableArea.A.ToString(System.Globalization.CultureInfo.InvariantCulture));
                 }
 
                 parameters.Add("[UsableB]");
@@ -382,7 +383,7 @@ public static class SlabImport
                 }
                 else
                 {
-                    values.Add(ConvertToParam(index++), usableArea.B.ToString());
+                    values.Add(ConvertToParam(index++), usableArea.B.ToString(System.Globalization.CultureInfo.InvariantCulture));
                 }
 
                 parameters.Add("[UsableC]");
@@ -392,7 +393,7 @@ public static class SlabImport
                 }
                 else
                 {
-                    values.Add(ConvertToParam(index++), usableArea.C.ToString());
+                    values.Add(ConvertToParam(index++), usableArea.C.ToString(System.Globalization.CultureInfo.InvariantCulture));
                 }
 
                 parameters.Add("[UsableD]");
@@ -402,7 +403,7 @@ public static class SlabImport
                 }
                 else
                 {
-                    values.Add(ConvertToParam(index++), usableArea.D.ToString());
+                    values.Add(ConvertToParam(index++), usableArea.D.ToString(System.Globalization.CultureInfo.InvariantCulture));
                 }
 
                 parameters.Add("[UsableX]");
@@ -412,7 +413,7 @@ public static class SlabImport
                 }
                 else
                 {
-                    values.Add(ConvertToParam(index++), usableArea.CenterX.ToString());
+                    values.Add(ConvertToParam(index++), usableArea.CenterX.ToString(System.Globalization.CultureInfo.InvariantCulture));
                 }
 
                 parameters.Add("[UsableY]");
@@ -422,7 +423,7 @@ public static class SlabImport
                 }
                 else
                 {
-                    values.Add(ConvertToParam(index++), usableArea.CenterY.ToString());
+                    values.Add(ConvertToParam(index++), usableArea.CenterY.ToString(System.Globalization.CultureInfo.InvariantCulture));
                 }
 
                 parameters.Add("[UsableRotation]");
@@ -432,7 +433,7 @@ public static class SlabImport
                 }
                 else
                 {
-                    values.Add(ConvertToParam(index++), usableArea.Rotation.ToString());
+                    values.Add(ConvertToParam(index++), usableArea.Rotation.ToString(System.Globalization.CultureInfo.InvariantCulture));
                 }
             }
 

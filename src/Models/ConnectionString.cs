@@ -323,7 +323,7 @@ public class ConnectionString : BindableBase
         }
     }
 
-    public string Source => database + @"\" + instanceName;
+    public string Source => serverName + @"\" + instanceName;
 
     public bool IsRemoteSource => string.IsNullOrEmpty(Username);
 
@@ -339,6 +339,7 @@ public class ConnectionString : BindableBase
             ServerName = ServerName,
             Username = username,
             InstanceName = InstanceName,
+            RememberPassword = RememberPassword,
             Password = Password
         };
     }

@@ -110,9 +110,9 @@ namespace SlabImporter.Models
 
         protected override void RestoreUsableAreas()
         {
-            // Only version 50 reads the separate xml file; every other version reads the area from
-            // attributes.
-            if (Version == 50)
+            // Version 50 and below, a slab without attributes included (-1), read the separate xml
+            // file; later versions read the area from attributes.
+            if (Version <= 50)
 				RestoreVersion50UsableArea();
             else
 				RestoreVersion51UsableArea();
@@ -179,21 +179,21 @@ namespace SlabImporter.Models
         }
 
 		/// <summary>
-		/// Returns 0 when the child is absent or not a number. TryParse uses the current culture's
-		/// decimal separator.
+		/// Returns 0 when the child is absent or not a number. The file writes numbers with a dot
+		/// in any culture.
 		/// </summary>
 		private double GetUsableAreaValue(XElement element, string propertyName)
 		{
 			var child = element.Element(propertyName);
 			double value;
-			if(child != null && double.TryParse(child.Value, out value))
+			if(child != null && double.TryParse(child.Value, System.Globalization.CultureInfo.InvariantCulture, out value))
 				return value;
 			return 0;
 		}
 
         /// <summary>
         /// Always builds exactly one area. Absent attributes leave that value at its default, and
-        /// double.Parse throws on text that is not a number.
+        /// double.Parse throws on text that is not a number; numbers are written with a dot.
         /// </summary>
         private void RestoreVersion51UsableArea()
         {
@@ -203,25 +203,25 @@ namespace SlabImporter.Models
 
             // Version 5.1 store this in slabtributes.
             if(Slabtributes.ContainsKey("UsableA"))
-				usableArea.A = double.Parse(GetSlabtributeAsText("UsableA"));
+				usableArea.A = double.Parse(GetSlabtributeAsText("UsableA"), System.Globalization.CultureInfo.InvariantCulture);
 
             if(Slabtributes.ContainsKey("UsableB"))
-				usableArea.B = double.Parse(GetSlabtributeAsText("UsableB"));
+				usableArea.B = double.Parse(GetSlabtributeAsText("UsableB"), System.Globalization.CultureInfo.InvariantCulture);
 			
 			if(Slabtributes.ContainsKey("UsableC"))
-				usableArea.C = double.Parse(GetSlabtributeAsText("UsableC"));
+				usableArea.C = double.Parse(GetSlabtributeAsText("UsableC"), System.Globalization.CultureInfo.InvariantCulture);
 
 			if(Slabtributes.ContainsKey("UsableD"))
-				usableArea.D = double.Parse(GetSlabtributeAsText("UsableD"));
+				usableArea.D = double.Parse(GetSlabtributeAsText("UsableD"), System.Globalization.CultureInfo.InvariantCulture);
 			
 			if(Slabtributes.ContainsKey("UsableX"))
-				usableArea.CenterX = double.Parse(GetSlabtributeAsText("UsableX"));
+				usableArea.CenterX = double.Parse(GetSlabtributeAsText("UsableX"), System.Globalization.CultureInfo.InvariantCulture);
 			
 			if(Slabtributes.ContainsKey("UsableY"))
-				usableArea.CenterY = double.Parse(GetSlabtributeAsText("UsableY"));
+				usableArea.CenterY = double.Parse(GetSlabtributeAsText("UsableY"), System.Globalization.CultureInfo.InvariantCulture);
 
 			if(Slabtributes.ContainsKey("UsableRotation"))
-				usableArea.Rotation = double.Parse(GetSlabtributeAsText("UsableRotation"));
+				usableArea.Rotation = double.Parse(GetSlabtributeAsText("UsableRotation"), System.Globalization.CultureInfo.InvariantCulture);
 
 			usableAreas.Add(usableArea);
         }
@@ -233,7 +233,8 @@ namespace SlabImporter.Models
         public MemoryStream GetCalibrationStream()
         {
             var memoryStream = new MemoryStream();
-            var calibrationEntry = ZipFile.Open(source, ZipArchiveMode.Read).Entries.FirstOrDefault(entry => entry.FullName == "slab.calibration");
+            using var zip = ZipFile.Open(source, ZipArchiveMode.Read);
+            var calibrationEntry = zip.Entries.FirstOrDefault(entry => entry.FullName == "slab.calibration");
             if (calibrationEntry == null)
                 return memoryStream;
 
@@ -345,17 +346,17 @@ namespace SlabImporter.Models
 
                 if (!success)
                 {
-                    RemoveFileIfExists(dataImageFilePath);
-                    RemoveFileIfExists(dataPartialMaskedFilePath);
-                    RemoveFileIfExists(dataImageMaskedFilePath);
+                    ftp.DeleteFile(dataImageFilePath);
+                    ftp.DeleteFile(dataPartialMaskedFilePath);
+                    ftp.DeleteFile(dataImageMaskedFilePath);
                     if (!ignorePartialRes)
                     {
-                        RemoveFileIfExists(dataPartialFilePath);
-                        RemoveFileIfExists(dataPartialTrueFilePath);
-                        RemoveFileIfExists(dataPartialMaskCorrectedPath);
+                        ftp.DeleteFile(dataPartialFilePath);
+                        ftp.DeleteFile(dataPartialTrueFilePath);
+                        ftp.DeleteFile(dataPartialMaskCorrectedPath);
                     }
-                    RemoveFileIfExists(dataTraceFilePath);
-                    RemoveFileIfExists(dataUnusableTraceFilePath);
+                    ftp.DeleteFile(dataTraceFilePath);
+                    ftp.DeleteFile(dataUnusableTraceFilePath);
                 }
             }
             finally

@@ -279,14 +279,14 @@ namespace SlabImporter.Models
                     return null;
                 }
 
-                return slabtribute.Value.ToString();
+                return slabtribute.Value?.ToString();
             }
         }
 
         private int GetVersion()
         {
             // Returns -1 when there are no attributes, no Version attribute, or a Version value
-            // that is not a number.
+            // that is missing or not a number. The number is written with a dot in any culture.
             if (Slabtributes.Count == 0)
             {
                 return -1;
@@ -301,7 +301,7 @@ namespace SlabImporter.Models
             }
 
             double version = -1;
-            if (!double.TryParse(slabtribute.Value.ToString(), out version))
+            if (!double.TryParse(slabtribute.Value?.ToString(), System.Globalization.CultureInfo.InvariantCulture, out version))
             {
                 return -1;
             }

@@ -184,7 +184,7 @@ namespace SlabImporter.ViewModels
 
                     using (System.IO.Stream responseStream = response.GetResponseStream())
                     {
-                        if (responseStream.Length > 0)
+                        if (responseStream.ReadByte() != -1)
                         {
                             MessageBox.Show("Succesfully connected to the FTP server.", "Notice");
                             return;
@@ -247,23 +247,29 @@ namespace SlabImporter.ViewModels
             visibleInstances.Clear();
 
             LoadingInstances = true;
-            DataTable instanceTable = SqlDataSourceEnumerator.Instance.GetDataSources();
-            foreach (DataRow row in instanceTable.Rows)
+            try
             {
-                // A default instance is listed by server name alone; a named one as server and
-                // instance joined by a backslash. For example, "DESK1" with "SQLEXPRESS" gives
-                // "DESK1\SQLEXPRESS".
-                string serverName = row["ServerName"].ToString();
-                string name = row["InstanceName"].ToString();
-                if (String.IsNullOrEmpty(name))
-                    visibleInstances.Add(serverName);
-                else
-                    visibleInstances.Add(serverName + @"\" + name);
+                DataTable instanceTable = SqlDataSourceEnumerator.Instance.GetDataSources();
+                foreach (DataRow row in instanceTable.Rows)
+                {
+                    // A default instance is listed by server name alone; a named one as server and
+                    // instance joined by a backslash. For example, "DESK1" with "SQLEXPRESS" gives
+                    // "DESK1\SQLEXPRESS".
+                    string serverName = row["ServerName"].ToString();
+                    string name = row["InstanceName"].ToString();
+                    if (String.IsNullOrEmpty(name))
+                        visibleInstances.Add(serverName);
+                    else
+                        visibleInstances.Add(serverName + @"\" + name);
+                }
             }
-            // The list is filled in place rather than replaced, so bindings re-read it only
-            // because of this explicit notification.
-            OnPropertyChanged("VisibleInstances");
-            LoadingInstances = false;
+            finally
+            {
+                // The list is filled in place rather than replaced, so bindings re-read it only
+                // because of this explicit notification, also when the enumeration throws.
+                OnPropertyChanged("VisibleInstances");
+                LoadingInstances = false;
+            }
         }
     }
 }

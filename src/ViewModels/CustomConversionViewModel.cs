@@ -113,7 +113,7 @@ namespace SlabImporter.ViewModels
         /// </summary>
         public void Save()
         {
-            SlabImporterDataContext context = new SlabImporterDataContext(connectionString);
+            using SlabImporterDataContext context = new SlabImporterDataContext(connectionString);
             foreach (Company company in Companies.Where(company => company.UniqueID != Guid.Empty))
             {
                 if (company.UniqueID != Guid.Empty)

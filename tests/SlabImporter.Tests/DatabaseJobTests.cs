@@ -185,4 +185,29 @@ public class DatabaseJobTests
         Assert.True(File.Exists(Path.Combine(data, id50, "Thumbnail.png")));
         TestSettings.Reset();
     }
+
+    [Fact]
+    public void J11_UnderACommaCultureEachVersionsFractionalUsableAreaIsStored()
+    {
+        TestSettings.Reset();
+        var folder = SlabFiles.NewFolder();
+        var data = Path.Combine(folder, "data");
+        var (id50, id61) = (Guid.NewGuid().ToString(), Guid.NewGuid().ToString());
+        var files50 = DataFiles;
+        files50["UsableArea.xml"] = SlabFiles.UsableAreaXml((10.5, 20, 30, 40));
+        var slab61 = Slab61(id61, "A-1");
+        slab61["UsableA:Numeric"] = "100.5";
+        using var comma = new CommaCulture();
+
+        foreach (var (version, slab, files) in new[] { (50, Slab50(id50, "B-1"), files50), (61, slab61, DataFiles) })
+        {
+            using var viewModel = new MainViewModel(new List<string> { SlabFiles.Write(Path.Combine(folder, $"{version}.slab"), slab, files) });
+            viewModel.AddConnection(StandIn.Connection(StandIn.Database($"J11_comma{version}", version), data));
+            Assert.Empty(viewModel.Import());
+        }
+
+        Assert.Equal(10.5, StandIn.Query("J11_comma50", $"SELECT A FROM SlabUsableAreas WHERE SlabUID = '{id50}'").Single()[0]);
+        Assert.Equal(100.5, StandIn.Query("J11_comma61", $"SELECT UsableA FROM Slabs WHERE SlabID = '{id61}'").Single()[0]);
+        TestSettings.Reset();
+    }
 }

@@ -43,6 +43,23 @@ public class ProgramJobTests
     }
 
     [Fact]
+    public void J1_ReadsAnOldSlabsUsableAreaFileAndDotNumbersUnderACommaCulture()
+    {
+        TestSettings.Reset();
+        var folder = SlabFiles.NewFolder();
+        var dotted = SlabFiles.Write(Path.Combine(folder, "a.slab"), new Dictionary<string, string> { ["Version"] = "3.3", ["InventoryID"] = "A-1", ["UsableA"] = "10.5" });
+        var old = SlabFiles.Write(Path.Combine(folder, "old.slab"), new Dictionary<string, string>(),
+            new Dictionary<string, string> { ["UsableArea.xml"] = SlabFiles.UsableAreaXml((1.5, 2, 3, 4), (5, 6, 7, 8)) });
+        using var comma = new CommaCulture();
+
+        using var viewModel = new MainViewModel(new List<string> { dotted, old });
+
+        var slabA = viewModel.Slabs.Single(slab => slab.InventoryID == "A-1");
+        Assert.Equal((60, 10.5), (slabA.Version, slabA.UsableAreas.Single().A));
+        Assert.Equal(new[] { 1.5, 5 }, viewModel.Slabs.Single(slab => slab != slabA).UsableAreas.Select(area => area.A));
+    }
+
+    [Fact]
     public void J3_KeepsConnectionsAndRestoresTheLastOneUsed()
     {
         TestSettings.Reset();

@@ -50,7 +50,7 @@ public class RuleTests
     [Fact]
     public void Custom_conversions_map_a_brands_slabtributes_and_a_failing_script_rejects_the_slab()
     {
-        var mapped = Slab(new Dictionary<string, string> { ["Version"] = "61", ["Brand"] = "7", ["InventoryID"] = "A-1", ["Lot"] = "L1" });
+        var mapped = Slab(new Dictionary<string, string> { ["Version"] = "61", ["Brand"] = "7", ["InventoryID"] = "A-1", ["Lot"] = "L1", ["Calibration"] = "Cal A" });
         var broken = Slab(new Dictionary<string, string> { ["Version"] = "61", ["Brand"] = "8", ["InventoryID"] = "B-1" });
         var company = new Company(Guid.NewGuid(), "Stone Co", new List<string> { "7" }, new List<PropertyConversion>());
         company.GetPropertyConversion(new SlabtributeDefinition("InventoryID")).ConversionType = ConversionType.Script;
@@ -58,6 +58,8 @@ public class RuleTests
         company.GetPropertyConversion(new SlabtributeDefinition("Lot")).ConversionType = ConversionType.Slabtribute;
         company.GetPropertyConversion(new SlabtributeDefinition("Lot")).RemoteDefinition = new SlabtributeDefinition("Brand");
         company.GetPropertyConversion(new SlabtributeDefinition("Notes"));
+        company.GetPropertyConversion(new SlabtributeDefinition("Calibration")).ConversionType = ConversionType.Script;
+        company.GetPropertyConversion(new SlabtributeDefinition("Calibration")).Script = "null";
         var other = new Company(Guid.NewGuid(), "Broken Co", new List<string> { "8" }, new List<PropertyConversion>());
         other.GetPropertyConversion(new SlabtributeDefinition("InventoryID")).ConversionType = ConversionType.Script;
         other.GetPropertyConversion(new SlabtributeDefinition("InventoryID")).Script = "throw new Error('no')";
@@ -68,6 +70,7 @@ public class RuleTests
         Assert.Equal(new Slab[] { broken }, invalid);
         Assert.Equal(("A-1-L1", "7"), (mapped.InventoryID, mapped.GetSlabtributeAsText("Lot")));
         Assert.False(mapped.Slabtributes.ContainsKey("Notes"));
+        Assert.Null(mapped.CalibrationName);
     }
 
     [Fact]

@@ -14,3 +14,19 @@ static class TestSettings
         Settings.Default.Save();
     }
 }
+
+/// <summary>Sets a culture that writes 10,5 for ten and a half, and puts the old one back when disposed.</summary>
+sealed class CommaCulture : IDisposable
+{
+    readonly System.Globalization.CultureInfo previous = System.Globalization.CultureInfo.CurrentCulture;
+
+    public CommaCulture()
+    {
+        var culture = (System.Globalization.CultureInfo)System.Globalization.CultureInfo.InvariantCulture.Clone();
+        culture.NumberFormat.NumberDecimalSeparator = ",";
+        culture.NumberFormat.NumberGroupSeparator = ".";
+        System.Globalization.CultureInfo.CurrentCulture = culture;
+    }
+
+    public void Dispose() => System.Globalization.CultureInfo.CurrentCulture = previous;
+}
