@@ -23,9 +23,9 @@ public static class SlabImport
     /// <summary>
     /// Returns only the slabs that failed; an empty list means every slab imported.
     /// </summary>
-    public static List<Slab> Import(ConnectionString importConnection2, List<Slab> slabs, ImportProgressHandler? progressHandler)
+    public static List<Slab> Import(ConnectionString connection, List<Slab> slabs, ImportProgressHandler? progressHandler)
     {
-        importConnection = importConnection2;
+        importConnection = connection;
         var db = new Database(importConnection.SQLConnectionString);
 
         var failed = new List<Slab>();
@@ -65,7 +65,7 @@ public static class SlabImport
 
             // Null when the slab has no ParentSlabUID entry, since the default pair carries no
             // value.
-            var parentUid = slab.Slabtributes.FirstOrDefault(kv => kv.Value.Definition.Name == "ParentSlabUID").Value;
+            var parentSlabtribute = slab.Slabtributes.FirstOrDefault(kv => kv.Value.Definition.Name == "ParentSlabUID").Value;
 
             var definitions = db.Definitions;
             var defNames = definitions.Select(x => x.Name).ToList();
@@ -75,7 +75,7 @@ public static class SlabImport
             customSlabtributes.RemoveAll(slabtribute => !defNames.Contains(slabtribute.Definition.Name));
 
             // Single quotes are doubled so the value stays inside the SQL literal.
-            var slabQuery = $"SELECT COUNT(*) FROM [dbo].[Slabs] WHERE SlabID='{parentUid?.ToString()?.Replace("'", "''")}'";
+            var slabQuery = $"SELECT COUNT(*) FROM [dbo].[Slabs] WHERE SlabID='{parentSlabtribute?.ToString()?.Replace("'", "''")}'";
 
             // The parent is linked only when a Slabs row with that ID already exists; otherwise
             // ParentSlabUID is left out of the insert.
@@ -315,7 +315,7 @@ public static class SlabImport
         var slabID = slab.UniqueID;
         try
         {
-            var parameters = new List<string>();
+            var columnNames = new List<string>();
             var values = new Dictionary<string, object>();
 
             var definitions = db.Definitions;
@@ -338,10 +338,10 @@ public static class SlabImport
             validSlabtributes.RemoveAll(slabtribute => string.Equals(slabtribute.Definition.Name, "lastchangedby", StringComparison.OrdinalIgnoreCase));
 
 
-            var parentSlabUIDValue = slab.Slabtributes.FirstOrDefault(kv => kv.Value.Definition.Name == "ParentSlabUID").Value;
-            var parentSlabUID = $"SELECT COUNT(*) FROM [dbo].[Slabs] WHERE SlabID='{parentSlabUIDValue?.Value?.ToString()?.Replace("'", "''")}'";            
+            var parentSlabtribute = slab.Slabtributes.FirstOrDefault(kv => kv.Value.Definition.Name == "ParentSlabUID").Value;
+            var parentSlabQuery = $"SELECT COUNT(*) FROM [dbo].[Slabs] WHERE SlabID='{parentSlabtribute?.Value?.ToString()?.Replace("'", "''")}'";            
             // ParentSlabUID is dropped when missing, blank or when no existing slab has that ID.
-            if (string.IsNullOrWhiteSpace(parentSlabUIDValue?.Value?.ToString()) || db.GetInt(parentSlabUID) <= 0)
+            if (string.IsNullOrWhiteSpace(parentSlabtribute?.Value?.ToString()) || db.GetInt(parentSlabQuery) <= 0)
             {
                 validSlabtributes.RemoveAll(slabtribute => slabtribute.Definition.Name == "ParentSlabUID");
             }
@@ -354,7 +354,7 @@ public static class SlabImport
             {
                 var slabtribute = validSlabtributes[index];
 
-                parameters.Add("[" + slabtribute.Definition.Name + "]");
+                columnNames.Add("[" + slabtribute.Definition.Name + "]");
                 values.Add(ConvertToParam(index), GetSlabtributeValue(slabtribute, db, validSlabtributes));
             }
 
@@ -366,7 +366,7 @@ public static class SlabImport
                 
                 // Each column name and its parameter are appended together, so the two lists stay
                 // aligned.
-                parameters.Add("[UsableA]");
+                columnNames.Add("[UsableA]");
                 if (double.IsNaN(usableArea.A))
                 {
                     values.Add(ConvertToParam(index++), null);
@@ -376,7 +376,7 @@ public static class SlabImport
                     values.Add(ConvertToParam(index++), usableArea.A.ToString(System.Globalization.CultureInfo.InvariantCulture));
                 }
 
-                parameters.Add("[UsableB]");
+                columnNames.Add("[UsableB]");
                 if (double.IsNaN(usableArea.B))
                 {
                     values.Add(ConvertToParam(index++), null);
@@ -386,7 +386,7 @@ public static class SlabImport
                     values.Add(ConvertToParam(index++), usableArea.B.ToString(System.Globalization.CultureInfo.InvariantCulture));
                 }
 
-                parameters.Add("[UsableC]");
+                columnNames.Add("[UsableC]");
                 if (double.IsNaN(usableArea.C))
                 {
                     values.Add(ConvertToParam(index++), null);
@@ -396,7 +396,7 @@ public static class SlabImport
                     values.Add(ConvertToParam(index++), usableArea.C.ToString(System.Globalization.CultureInfo.InvariantCulture));
                 }
 
-                parameters.Add("[UsableD]");
+                columnNames.Add("[UsableD]");
                 if (double.IsNaN(usableArea.D))
                 {
                     values.Add(ConvertToParam(index++), null);
@@ -406,7 +406,7 @@ public static class SlabImport
                     values.Add(ConvertToParam(index++), usableArea.D.ToString(System.Globalization.CultureInfo.InvariantCulture));
                 }
 
-                parameters.Add("[UsableX]");
+                columnNames.Add("[UsableX]");
                 if (double.IsNaN(usableArea.CenterX))
                 {
                     values.Add(ConvertToParam(index++), null);
@@ -416,7 +416,7 @@ public static class SlabImport
                     values.Add(ConvertToParam(index++), usableArea.CenterX.ToString(System.Globalization.CultureInfo.InvariantCulture));
                 }
 
-                parameters.Add("[UsableY]");
+                columnNames.Add("[UsableY]");
                 if (double.IsNaN(usableArea.CenterY))
                 {
                     values.Add(ConvertToParam(index++), null);
@@ -426,7 +426,7 @@ public static class SlabImport
                     values.Add(ConvertToParam(index++), usableArea.CenterY.ToString(System.Globalization.CultureInfo.InvariantCulture));
                 }
 
-                parameters.Add("[UsableRotation]");
+                columnNames.Add("[UsableRotation]");
                 if (double.IsNaN(usableArea.Rotation))
                 {
                     values.Add(ConvertToParam(index++), null);
@@ -452,21 +452,21 @@ public static class SlabImport
             }
             else
             {
-                // The position in parameters equals the number in @paramN because both were
+                // The position in columnNames equals the number in @paramN because both were
                 // appended from zero in lockstep, so the same index removes the matching value.
-                var index2 = parameters.IndexOf("[CalibrationUID]");
-                if (index2 != -1)
+                var calibrationIndex = columnNames.IndexOf("[CalibrationUID]");
+                if (calibrationIndex != -1)
                 {
-                    values.Remove(ConvertToParam(index2));
-                    parameters.RemoveAt(index2);
+                    values.Remove(ConvertToParam(calibrationIndex));
+                    columnNames.RemoveAt(calibrationIndex);
                 }
             }
 
-            var columns = string.Join(", ", parameters);
-            var params2 = string.Join(", ", values.Keys);
+            var columns = string.Join(", ", columnNames);
+            var parameterNames = string.Join(", ", values.Keys);
 
             // SlabID is inlined; all other values go through parameters.
-            var slabQuery = $"INSERT INTO [dbo].[Slabs] (SlabID, {columns}) VALUES('{slabID}', {params2})";
+            var slabQuery = $"INSERT INTO [dbo].[Slabs] (SlabID, {columns}) VALUES('{slabID}', {parameterNames})";
 
             if (!db.Execute(slabQuery, values))
             {
