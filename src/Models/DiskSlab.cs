@@ -26,7 +26,7 @@ namespace SlabImporter.Models
         const string TraceFileName = "Trace.xml";
         const string LocationMarksFileName = "locationMarks.xml";
         const string UnusableTraceFileName = "TraceExtraData.xml";
-        const string UnusableTraceFileName2 = "TraceExtraAreas.xml";
+        const string UnusableTraceAreasFileName = "TraceExtraAreas.xml";
 
         /// <summary>
         /// Slabtributes must exist before RestoreSlabtributes, which fills it.
@@ -87,7 +87,7 @@ namespace SlabImporter.Models
                     // Internal and ReadOnly are required. Casting a missing attribute to bool
                     // throws, which ends loading of this file.
                     var hidden     = (bool)element.Attribute("Internal");
-                    var readonlyAt = (bool)element.Attribute("ReadOnly");
+                    var readOnly   = (bool)element.Attribute("ReadOnly");
                     
                     bool isCustom = false;
                     try // Older versions of slabtribute files (Prior to ~v1.2.x) don't have a Custom field.
@@ -101,7 +101,7 @@ namespace SlabImporter.Models
                     {
                     }
 
-                    var definition = new SlabtributeDefinition(id, type, hidden, readonlyAt, isCustom, false);
+                    var definition = new SlabtributeDefinition(id, type, hidden, readOnly, isCustom, false);
                     
                     Slabtributes.Add(id, new Slabtribute(definition, data));
                 }
@@ -168,9 +168,9 @@ namespace SlabImporter.Models
 						var areaC        = GetUsableAreaValue(element, "C");
 						var areaD        = GetUsableAreaValue(element, "D");
 						var rotation     = GetUsableAreaValue(element, "Rotation");
-					    var centerE      = element.Element("Center");
-						var centerX      = GetUsableAreaValue(centerE, "x");
-						var centerY      = GetUsableAreaValue(centerE, "y");
+					    var center       = element.Element("Center");
+						var centerX      = GetUsableAreaValue(center, "x");
+						var centerY      = GetUsableAreaValue(center, "y");
 
 						usableAreas.Add(new UsableArea {A=areaA, B=areaB, C=areaC, D=areaD, Rotation=rotation, CenterX=centerX, CenterY=centerY});
 					}
@@ -273,44 +273,44 @@ namespace SlabImporter.Models
                 var dataImageFilePath = Path.Combine(destination, ImageFileName);
                 success = FTPMoveFileIfExists(imagePath, dataImageFilePath, ftp);
 
-                // Image masked file.
-                var imageMaskedPath = Path.Combine(tempPath, ImageEnhancedFileName);
-                var dataImageMaskedFilePath = Path.Combine(destination, ImageEnhancedFileName);
-                success = success && FTPMoveFileIfExists(imageMaskedPath, dataImageMaskedFilePath, ftp);
+                // Enhanced image file.
+                var imageEnhancedPath = Path.Combine(tempPath, ImageEnhancedFileName);
+                var dataImageEnhancedFilePath = Path.Combine(destination, ImageEnhancedFileName);
+                success = success && FTPMoveFileIfExists(imageEnhancedPath, dataImageEnhancedFilePath, ftp);
 
                 // Annotation file.
                 var markupPath = Path.Combine(tempPath, MarkupFileName);
                 var dataMarkupFilePath = Path.Combine(destination, MarkupFileName);
                 success = success && FTPMoveFileIfExists(markupPath, dataMarkupFilePath, ftp);
 
-                // Masked image file.
-                var partialMaskedPath = Path.Combine(tempPath, ImageMaskFileName);
-                var dataPartialMaskedFilePath = Path.Combine(destination, ImageMaskFileName);
+                // Image mask file.
+                var imageMaskPath = Path.Combine(tempPath, ImageMaskFileName);
+                var dataImageMaskFilePath = Path.Combine(destination, ImageMaskFileName);
 
                 if (success)
-                    success = FTPMoveFileIfExists(partialMaskedPath, dataPartialMaskedFilePath, ftp);
+                    success = FTPMoveFileIfExists(imageMaskPath, dataImageMaskFilePath, ftp);
 
                 var dataPartialFilePath = string.Empty;
-                var dataPartialTrueFilePath = string.Empty;
-                var dataPartialMaskCorrectedPath = string.Empty;
+                var dataPartialMaskFilePath = string.Empty;
+                var dataPartialEnhancedFilePath = string.Empty;
                 if(!ignorePartialRes)
                 {
-                    // CorrectedPartial file.
-                    var partialcorrectedPath = Path.Combine(tempPath, PartialFileName);
+                    // Partial resolution file.
+                    var partialPath = Path.Combine(tempPath, PartialFileName);
                     dataPartialFilePath = Path.Combine(destination, PartialFileName);
                     
                     if(success)
-                        success = FTPMoveFileIfExists(partialcorrectedPath, dataPartialFilePath, ftp);
+                        success = FTPMoveFileIfExists(partialPath, dataPartialFilePath, ftp);
 
-                    var partialcorrectedMaskedPath = Path.Combine(tempPath, PartialMaskFileName);
-                    dataPartialTrueFilePath = Path.Combine(destination, PartialMaskFileName);
+                    var partialMaskPath = Path.Combine(tempPath, PartialMaskFileName);
+                    dataPartialMaskFilePath = Path.Combine(destination, PartialMaskFileName);
                     
                     if(success)
-                        success = FTPMoveFileIfExists(partialcorrectedMaskedPath, dataPartialTrueFilePath, ftp);
+                        success = FTPMoveFileIfExists(partialMaskPath, dataPartialMaskFilePath, ftp);
 
-                    var partialMaskPath = Path.Combine(tempPath, PartialEnhancedFileName);
-                    dataPartialMaskCorrectedPath = Path.Combine(destination, PartialEnhancedFileName);
-                    success = success && FTPMoveFileIfExists(partialMaskPath, dataPartialMaskCorrectedPath, ftp);
+                    var partialEnhancedPath = Path.Combine(tempPath, PartialEnhancedFileName);
+                    dataPartialEnhancedFilePath = Path.Combine(destination, PartialEnhancedFileName);
+                    success = success && FTPMoveFileIfExists(partialEnhancedPath, dataPartialEnhancedFilePath, ftp);
                 }
 
 
@@ -338,7 +338,7 @@ namespace SlabImporter.Models
 
                 // Unusable Trace file.
                 var unusableTracePath = Path.Combine(tempPath, UnusableTraceFileName);
-                var dataUnusableTraceFilePath = Path.Combine(destination, UnusableTraceFileName2);
+                var dataUnusableTraceFilePath = Path.Combine(destination, UnusableTraceAreasFileName);
 
                 if (success)
                     success = FTPMoveFileIfExists(unusableTracePath, dataUnusableTraceFilePath, ftp);
@@ -347,13 +347,13 @@ namespace SlabImporter.Models
                 if (!success)
                 {
                     ftp.DeleteFile(dataImageFilePath);
-                    ftp.DeleteFile(dataPartialMaskedFilePath);
-                    ftp.DeleteFile(dataImageMaskedFilePath);
+                    ftp.DeleteFile(dataImageMaskFilePath);
+                    ftp.DeleteFile(dataImageEnhancedFilePath);
                     if (!ignorePartialRes)
                     {
                         ftp.DeleteFile(dataPartialFilePath);
-                        ftp.DeleteFile(dataPartialTrueFilePath);
-                        ftp.DeleteFile(dataPartialMaskCorrectedPath);
+                        ftp.DeleteFile(dataPartialMaskFilePath);
+                        ftp.DeleteFile(dataPartialEnhancedFilePath);
                     }
                     ftp.DeleteFile(dataTraceFilePath);
                     ftp.DeleteFile(dataUnusableTraceFilePath);
@@ -389,42 +389,42 @@ namespace SlabImporter.Models
                 var dataImageFilePath = Path.Combine(destination, ImageFileName);
 				success = MoveFileIfExists(imagePath, dataImageFilePath);
 
-                // Image masked file.
-                var imageMaskedPath = Path.Combine(tempPath, ImageEnhancedFileName);
-                var dataImageMaskedFilePath = Path.Combine(destination, ImageEnhancedFileName);
-                success = success && MoveFileIfExists(imageMaskedPath, dataImageMaskedFilePath);
+                // Enhanced image file.
+                var imageEnhancedPath = Path.Combine(tempPath, ImageEnhancedFileName);
+                var dataImageEnhancedFilePath = Path.Combine(destination, ImageEnhancedFileName);
+                success = success && MoveFileIfExists(imageEnhancedPath, dataImageEnhancedFilePath);
 
                 // Annotation file.
                 var markupPath = Path.Combine(tempPath, MarkupFileName);
                 var dataMarkupFilePath = Path.Combine(destination, MarkupFileName);
                 success = success && MoveFileIfExists(markupPath, dataMarkupFilePath);
 
-                // Masked image file.
-                var partialMaskedPath = Path.Combine(tempPath, ImageMaskFileName);
-                var dataPartialMaskedFilePath = Path.Combine(destination, ImageMaskFileName);
+                // Image mask file.
+                var imageMaskPath = Path.Combine(tempPath, ImageMaskFileName);
+                var dataImageMaskFilePath = Path.Combine(destination, ImageMaskFileName);
                 
-                success = success && MoveFileIfExists(partialMaskedPath, dataPartialMaskedFilePath);
+                success = success && MoveFileIfExists(imageMaskPath, dataImageMaskFilePath);
 
                 string dataPartialFilePath = string.Empty;
-                string dataPartialTrueFilePath = string.Empty;
-                var dataPartialMaskCorrectedPath = string.Empty;
+                string dataPartialMaskFilePath = string.Empty;
+                var dataPartialEnhancedFilePath = string.Empty;
 
                 if(!ignorePartialRes)
                 {
-                    // CorrectedPartial file.
-                    var partialcorrectedPath = Path.Combine(tempPath, PartialFileName);
+                    // Partial resolution file.
+                    var partialPath = Path.Combine(tempPath, PartialFileName);
                     dataPartialFilePath = Path.Combine(destination, PartialFileName);
 
-                    success = success && MoveFileIfExists(partialcorrectedPath, dataPartialFilePath);
+                    success = success && MoveFileIfExists(partialPath, dataPartialFilePath);
 
-                    var partialcorrectedMaskedPath = Path.Combine(tempPath, PartialMaskFileName);
-                    dataPartialTrueFilePath = Path.Combine(destination, PartialMaskFileName);
+                    var partialMaskPath = Path.Combine(tempPath, PartialMaskFileName);
+                    dataPartialMaskFilePath = Path.Combine(destination, PartialMaskFileName);
 
-                    success = success && MoveFileIfExists(partialcorrectedMaskedPath, dataPartialTrueFilePath);
+                    success = success && MoveFileIfExists(partialMaskPath, dataPartialMaskFilePath);
 
-                    var partialMaskPath = Path.Combine(tempPath, PartialEnhancedFileName);
-                    dataPartialMaskCorrectedPath = Path.Combine(destination, PartialEnhancedFileName);
-                    success = success && MoveFileIfExists(partialMaskPath, dataPartialMaskCorrectedPath);
+                    var partialEnhancedPath = Path.Combine(tempPath, PartialEnhancedFileName);
+                    dataPartialEnhancedFilePath = Path.Combine(destination, PartialEnhancedFileName);
+                    success = success && MoveFileIfExists(partialEnhancedPath, dataPartialEnhancedFilePath);
                 }
 
 
@@ -450,7 +450,7 @@ namespace SlabImporter.Models
 
                 // Unusable Trace file.
                 var unusableTracePath = Path.Combine(tempPath, UnusableTraceFileName);
-                var dataUnusableTraceFilePath = Path.Combine(destination, UnusableTraceFileName2);
+                var dataUnusableTraceFilePath = Path.Combine(destination, UnusableTraceAreasFileName);
 
 				success = success && MoveFileIfExists(unusableTracePath, dataUnusableTraceFilePath);
 
@@ -458,13 +458,13 @@ namespace SlabImporter.Models
                 {
                     // Clean up all of those successfully moved files.
                     RemoveFileIfExists(dataImageFilePath);
-                    RemoveFileIfExists(dataPartialMaskedFilePath);
-                    RemoveFileIfExists(dataImageMaskedFilePath);
+                    RemoveFileIfExists(dataImageMaskFilePath);
+                    RemoveFileIfExists(dataImageEnhancedFilePath);
                     if (!ignorePartialRes)
                     {
                         RemoveFileIfExists(dataPartialFilePath);
-                        RemoveFileIfExists(dataPartialTrueFilePath);
-                        RemoveFileIfExists(dataPartialMaskCorrectedPath);
+                        RemoveFileIfExists(dataPartialMaskFilePath);
+                        RemoveFileIfExists(dataPartialEnhancedFilePath);
                     }
                     RemoveFileIfExists(dataTraceFilePath);
                     RemoveFileIfExists(dataUnusableTraceFilePath);
