@@ -68,16 +68,16 @@ namespace SlabImporter
 		void UpdateMemoryMappedFile(string[] args)
 		{
 			//Set a 1MB memory mapped file with the file name to open
-			using (var m = new Mutex(false, MemoryMappedMutexName))
+			using (var mutex = new Mutex(false, MemoryMappedMutexName))
 			{
 				// Failures, such as no mapping existing yet or text past the 1MB capacity, are
 				// swallowed, so those file names are lost.
 				try
 				{
-					m.WaitOne();
+					mutex.WaitOne();
 
 					// Raw arguments are forwarded unfiltered, unlike GetStartupFiles.
-					char[] fNames = string.Join("|", args).ToCharArray();
+					char[] fileNames = string.Join("|", args).ToCharArray();
 					using (MemoryMappedFile mmf = MemoryMappedFile.OpenExisting(MemoryMappedName))
 					{
 						using (MemoryMappedViewAccessor accessor = mmf.CreateViewAccessor())
@@ -86,15 +86,15 @@ namespace SlabImporter
 							byte[] existing = new byte[recordLength];
 							accessor.ReadArray(8, existing, 0, existing.Length);
 
-							byte[] data = Encoding.Unicode.GetBytes(fNames);
+							byte[] data = Encoding.Unicode.GetBytes(fileNames);
 							if (recordLength == 0)
 							{
 								accessor.WriteArray(8, data, 0, data.Length);
 							}
 							else //append
 							{
-								string temp = "|" + string.Join("|", args);
-								data = Encoding.Unicode.GetBytes(temp);
+								string appended = "|" + string.Join("|", args);
+								data = Encoding.Unicode.GetBytes(appended);
 								accessor.WriteArray(8 + recordLength, data, 0, data.Length);
 							}
 							// The length header is updated only after the new bytes are written.
@@ -108,7 +108,7 @@ namespace SlabImporter
 				}
 				finally
 				{
-					m.ReleaseMutex();
+					mutex.ReleaseMutex();
 				}
 			}
 		}
@@ -119,7 +119,7 @@ namespace SlabImporter
 			bool isNew;
 			// The using block encloses CreateMainWindowDialog, so the mutex stays held for the
 			// whole UI lifetime. The "Global\" prefix makes it span sessions.
-			using (var m = new Mutex(true, "Global\\GallevanSlabImporter", out isNew))
+			using (var mutex = new Mutex(true, "Global\\GallevanSlabImporter", out isNew))
 			{
 				if (!isNew)
 				{

@@ -104,12 +104,12 @@ namespace SlabImporter
 								{
 									cmd.CommandText = "[dbo].[CommitInventoryID]";
 									cmd.CommandType = CommandType.StoredProcedure;
-									var param2 = new SqlParameter("@id", SqlDbType.NVarChar, 32);
-									param2.Value = id;
+									var commitParam = new SqlParameter("@id", SqlDbType.NVarChar, 32);
+									commitParam.Value = id;
 									// The output parameter has to be removed before the command is
 									// reused for the commit call.
 									cmd.Parameters.Clear();
-									cmd.Parameters.Add(param2);
+									cmd.Parameters.Add(commitParam);
 									cmd.ExecuteNonQuery();
 								}
 								return id;

@@ -151,15 +151,15 @@ namespace SlabImporter
             try
             {
                 HomogenizePath(ref uri);
-                var retval = (FtpWebRequest)WebRequest.Create(uri);
-                retval.Credentials = credentials;
-                retval.UsePassive = true;
-                retval.UseBinary = true;
+                var request = (FtpWebRequest)WebRequest.Create(uri);
+                request.Credentials = credentials;
+                request.UsePassive = true;
+                request.UseBinary = true;
                 // KeepAlive with a shared connection group lets consecutive calls reuse one
                 // control connection.
-                retval.KeepAlive = true;
-                retval.ConnectionGroupName = "SlabsmithFTP";
-                return retval;
+                request.KeepAlive = true;
+                request.ConnectionGroupName = "SlabsmithFTP";
+                return request;
             }
             catch (Exception ex)
             {

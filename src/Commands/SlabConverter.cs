@@ -140,9 +140,9 @@ namespace SlabImporter.Commands
                 {
                     // A non-empty remote attribute's current value overrides the local initial
                     // value.
-                    var remoteSlabtroibite = slab.Slabtributes.Where(x => x.Value.Definition.Name == remoteName).Select(x => x.Value).FirstOrDefault();
-                    if (remoteSlabtroibite != null)
-                        value = remoteSlabtroibite.Value;
+                    var remoteSlabtribute = slab.Slabtributes.Where(x => x.Value.Definition.Name == remoteName).Select(x => x.Value).FirstOrDefault();
+                    if (remoteSlabtribute != null)
+                        value = remoteSlabtribute.Value;
                 }
 
                 //Run script that modifies value and output; a slab lacking the local slabtribute stays without it

@@ -19,8 +19,8 @@ namespace SlabImporter.DAL
 		private string _BrandIDs;
 		#region Extensibility Method Definitions
 		partial void OnCreated();
-		partial void OncompanyIDChanging(System.Guid value);
-		partial void OncompanyIDChanged();
+		partial void OnCompanyIDChanging(System.Guid value);
+		partial void OnCompanyIDChanged();
 		partial void OnCompanyNameChanging(string value);
 		partial void OnCompanyNameChanged();
 		partial void OnBrandIDsChanging(string value);
@@ -44,11 +44,11 @@ namespace SlabImporter.DAL
 			{
 				if ((this._CompanyID != value))
 				{
-					this.OncompanyIDChanging(value);
+					this.OnCompanyIDChanging(value);
 					this.SendPropertyChanging();
 					this._CompanyID = value;
 					this.SendPropertyChanged("CompanyID");
-					this.OncompanyIDChanged();
+					this.OnCompanyIDChanged();
 				}
 			}
 		}

@@ -19,12 +19,12 @@ public class Company
     {
     }
 
-    public Company(Guid uniqueID, string name, List<string> brandIDs, List<PropertyConversion> conversionss)
+    public Company(Guid uniqueID, string name, List<string> brandIDs, List<PropertyConversion> conversions)
     {
         UniqueID = uniqueID;
         Name = name;
         brandIDS = brandIDs;
-        CustomConversions = conversionss;
+        CustomConversions = conversions;
     }
 
     #endregion

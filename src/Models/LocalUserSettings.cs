@@ -14,7 +14,7 @@ namespace SlabImporter.Models
 
         public LocalUserSettings()
         {
-            RestoreLocationConnections();
+            RestoreLocalConnections();
             RestoreLastLocalConnection();
         }
 
@@ -24,7 +24,7 @@ namespace SlabImporter.Models
             {
                 if (localConnections == null)
                 {
-                    RestoreLocationConnections();
+                    RestoreLocalConnections();
                 }
 
                 // The wrapper stops callers from changing the list but shares the same underlying
@@ -67,9 +67,9 @@ namespace SlabImporter.Models
                     // XML back as text.
                     stream.Position = 0;
 
-                    using (StreamReader sr = new StreamReader(stream))
+                    using (StreamReader reader = new StreamReader(stream))
                     {
-                        Settings.Default.LocalConnections = sr.ReadToEnd();
+                        Settings.Default.LocalConnections = reader.ReadToEnd();
                     }
                 }
             }
@@ -87,7 +87,7 @@ namespace SlabImporter.Models
             Settings.Default.Save();
         }
 
-        private void RestoreLocationConnections()
+        private void RestoreLocalConnections()
         {
             // Start with an empty list, so a missing or unreadable stored value still leaves a
             // non-null, empty list.
