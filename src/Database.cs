@@ -18,7 +18,7 @@ namespace SlabImporter
 		/// <summary>
 		/// Serializes ID issuance within this process only.
 		/// </summary>
-		object inventoryIDLock = 1;
+		readonly object inventoryIDLock = new object();
 		int dbVersion = -1;
 
 		public Database(string connectionString)

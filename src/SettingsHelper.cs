@@ -67,9 +67,9 @@ namespace SlabImporter
         /// Adds a user-scoped, string-serialized property at runtime so the local file provider
         /// persists it. Returns false and changes nothing if the name already exists.
         /// </summary>
-        public static bool AddSetting(ApplicationSettingsBase s, string name, Type type, object defaultValue)
+        public static bool AddSetting(ApplicationSettingsBase settings, string name, Type type, object defaultValue)
         {
-            foreach (SettingsProperty item in s.Properties)
+            foreach (SettingsProperty item in settings.Properties)
             {
                 if (item.Name == name)
                 {
@@ -81,11 +81,11 @@ namespace SlabImporter
             property.DefaultValue = defaultValue;
             property.IsReadOnly = false;
             property.PropertyType = type;
-            property.Provider = s.Providers["LocalFileSettingsProvider"];
+            property.Provider = settings.Providers["LocalFileSettingsProvider"];
             property.Attributes.Add(typeof(UserScopedSettingAttribute), new UserScopedSettingAttribute());
             property.SerializeAs = SettingsSerializeAs.String;
 
-            s.Properties.Add(property);
+            settings.Properties.Add(property);
 
             return true;
         }
@@ -93,15 +93,15 @@ namespace SlabImporter
         /// <summary>
         /// Returns null when no property has that name.
         /// </summary>
-        public static SettingsProperty GetSetting(ApplicationSettingsBase s, string settingName) => (from item in s.Properties.Cast<SettingsProperty>() where (item.Name == settingName) select item).FirstOrDefault();
+        public static SettingsProperty GetSetting(ApplicationSettingsBase settings, string settingName) => (from item in settings.Properties.Cast<SettingsProperty>() where (item.Name == settingName) select item).FirstOrDefault();
 
         /// <summary>
         /// Upgrades at most once per version. The flag reads true in a fresh version folder,
         /// because that folder has no saved value yet, and it is saved as false afterwards.
         /// </summary>
-        public static void LoadSettings(ApplicationSettingsBase s)
+        public static void LoadSettings(ApplicationSettingsBase settings)
         {
-            if (s == null)
+            if (settings == null)
             {
                 return;
             }
@@ -111,24 +111,24 @@ namespace SlabImporter
                 var settingUpdateName = "ShouldUpdateSettings";
                 // If the settings class does not declare the flag, it is added before it is read,
                 // so the value saved by an earlier start of this version is read back.
-                var isNew = GetSetting(s, settingUpdateName) == null;
+                var isNew = GetSetting(settings, settingUpdateName) == null;
                 if (isNew)
                 {
-                    AddSetting(s, settingUpdateName, typeof(bool), true);
+                    AddSetting(settings, settingUpdateName, typeof(bool), true);
                 }
 
-                var setting = (from item in s.Properties.Cast<SettingsProperty>() where (item.Name == settingUpdateName) select item).FirstOrDefault();
+                var setting = (from item in settings.Properties.Cast<SettingsProperty>() where (item.Name == settingUpdateName) select item).FirstOrDefault();
 
                 // The indexer is read only when the property exists, which avoids a lookup of an
                 // undeclared setting.
-                if (setting != null && (bool)s[settingUpdateName])
+                if (setting != null && (bool)settings[settingUpdateName])
                 {
-                    TransferOldConfigFilesAndUpgradeSettings(s);
+                    TransferOldConfigFilesAndUpgradeSettings(settings);
 
                     // Saving the cleared flag makes later starts of the same version skip the
                     // upgrade.
-                    s[settingUpdateName] = false;
-                    s.Save();
+                    settings[settingUpdateName] = false;
+                    settings.Save();
                 }
             }
             catch (Exception ex)
@@ -168,9 +168,7 @@ namespace SlabImporter
                 return AppDomain.CurrentDomain.BaseDirectory;
             }
 
-            var configDirInfo = Path.GetDirectoryName(config.FilePath);
-
-            return configDirInfo;
+            return Path.GetDirectoryName(config.FilePath);
         }
 
         public static void TransferOldConfigFilesAndUpgradeSettings(ApplicationSettingsBase settings, Action<ApplicationSettingsBase> action = null)
@@ -212,9 +210,9 @@ namespace SlabImporter
                 if (string.IsNullOrEmpty(prevConfigPath))
                 {
                     var currentConfigDir = new FileInfo(ConfigurationManager.OpenExeConfiguration(ConfigurationUserLevel.PerUserRoamingAndLocal).FilePath).Directory;
-                    var CurrentVersion = Assembly.GetExecutingAssembly().GetName().Version;
+                    var currentVersion = Assembly.GetExecutingAssembly().GetName().Version;
                     var mostRecentPreviousVersion = (from c in currentConfigDir.Parent.GetDirectories().Select(dir => new { dir, dirVer = new { Dir = dir, Ver = new Version(dir.Name) } })
-                                                     where c.dirVer.Ver < CurrentVersion
+                                                     where c.dirVer.Ver < currentVersion
                                                      orderby c.dirVer.Ver descending
                                                      select c.dirVer).FirstOrDefault();
 
@@ -379,12 +377,8 @@ namespace SlabImporter
         static int GetMajorVersion()
         {
             //Set major Version
-            var version = string.Empty;
-            var copyright = string.Empty;
-            var product = string.Empty;
-            var location = string.Empty;
             // Without a matching assembly the version is null, and there is no major version.
-            if (!SettingsHelper.GetAssemblyInfo(null, out version, out copyright, out product, out location))
+            if (!SettingsHelper.GetAssemblyInfo(null, out var version, out var copyright, out var product, out var location))
             {
                 return -1;
             }

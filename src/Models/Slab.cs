@@ -80,10 +80,9 @@ namespace SlabImporter.Models
             get
             {
                 var uniqueID = GetSlabtributeAsText("UniqueID");
-                var uid = Guid.Empty;
                 // A missing or unparsable UniqueID gives a new random GUID on every read, so two
                 // reads can return different values.
-                if (!Guid.TryParse(uniqueID, out uid))
+                if (!Guid.TryParse(uniqueID, out var uid))
                 {
                     return Guid.NewGuid();
                 }
@@ -293,7 +292,7 @@ namespace SlabImporter.Models
             }
 
             // This matches on Definition.Name rather than on the dictionary key.
-            var items = Slabtributes.Where((KeyValuePair<string, Slabtribute> item) => { return item.Value.Definition.Name == "Version"; }).Select(item => { return item.Value; });
+            var items = Slabtributes.Where(item => item.Value.Definition.Name == "Version").Select(item => item.Value);
             var slabtribute = items.FirstOrDefault();
             if (slabtribute == null)
             {

@@ -48,10 +48,8 @@ namespace SlabImporter.ViewModels
         public bool CanRun { get { return true; } }
         public void RunScript()
         {
-            object result = null;
             // When the script reports failure, its result is discarded and After shows as empty.
-            bool success = propertyConversion.RunScript(slabtribute.Value, properties, out result);
-            if (success == true)
+            if (propertyConversion.RunScript(slabtribute.Value, properties, out var result))
                 After = result;
             else
                 After = "";
