@@ -5,8 +5,11 @@ namespace SlabImporter.Models
     /// </summary>
     public enum ChangeType
     {
-        Bug,
-        Feature,
-        Enhancement
+        /// <summary>
+        /// Explicit numbers keep each member's value if members are reordered.
+        /// </summary>
+        Bug = 0,
+        Feature = 1,
+        Enhancement = 2
     }
 }
